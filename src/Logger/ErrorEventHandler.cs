@@ -1,0 +1,4 @@
+namespace ForeignMigratorCore.Logger
+{
+    public delegate void ErrorEventHandler(object sender, ErrorEventArgs args);
+}

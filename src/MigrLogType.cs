@@ -1,0 +1,9 @@
+namespace ForeignMigratorCore
+{
+    public enum MigrLogType
+    {
+        MemoryLog,
+        AppendToLog,
+        CreateLog
+    }
+}
