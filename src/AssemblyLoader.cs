@@ -163,8 +163,7 @@ namespace ForeignMigratorCore
 				}
 			}
 
-			// This check is case-sensitive, so a name ending in ".DLL" still gets ".dll" appended.
-			if(String.Compare(Path.GetExtension(asmFileName), ".dll") != 0) 
+			if(String.Compare(Path.GetExtension(asmFileName), ".dll", true) != 0) 
 			{
 				asmFileName += ".dll";
 			}

@@ -45,7 +45,7 @@ namespace ForeignMigratorCore
 		public const string accountsXslFileName = "accounts.xsl";
 		public const string nativeAccountsXslFileName = "native_accounts.xsl";
 
-		public static void HandleException(Exception ex, bool throwFurther, bool writeLog)
+		public static void HandleException(Exception ex, bool throwFurther = true, bool writeLog = true)
 		{
 			if (writeLog)
 			{

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using ForeignMigratorCore.Resources;
 using System.Threading;
 using System.Diagnostics;
 using System.Globalization;

@@ -2,9 +2,7 @@ using System;
 using System.Text;
 using System.Collections;
 using System.Reflection;
-using RM = ForeignMigratorCore.Resources.ResManager;
 using System.Resources;
-using ForeignMigratorCore.Resources;
 
 namespace ForeignMigratorCore.Logger
 {

@@ -1,6 +1,5 @@
 using System;
 using System.Data;
-using ForeignMigratorCore.Resources;
 using System.Collections;
 using System.Globalization;
 using ForeignMigratorCore;

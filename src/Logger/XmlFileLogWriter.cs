@@ -1,6 +1,5 @@
 using System.IO;
 using System.Xml;
-using ForeignMigratorCore.Resources;
 using System;
 using System.Globalization;
 using System.Diagnostics;
