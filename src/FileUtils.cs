@@ -229,6 +229,7 @@ namespace ForeignMigratorCore
             if (!result)
             {
                 CopyFile(source, destination, overwrite);
+                DeleteFile(source);
             }
         }
 
@@ -428,12 +429,13 @@ namespace ForeignMigratorCore
                 }
                 foreach (string file in GetFiles(sourceBuf))
                 {
-                    MoveFile(file, Path.Combine(destinationBuf, Path.GetFileName(file)));
+                    MoveFile(file, Path.Combine(destinationBuf, Path.GetFileName(file)), overwrite);
                 }
                 foreach (string childDir in GetDirectories(sourceBuf))
                 {
-                    MoveDirectory(childDir, Path.Combine(destinationBuf, Path.GetFileName(childDir)));
+                    MoveDirectory(childDir, Path.Combine(destinationBuf, Path.GetFileName(childDir)), overwrite);
                 }
+                RemoveDirectory(sourceBuf);
             }
         }
 
@@ -738,7 +740,7 @@ namespace ForeignMigratorCore
             }
             directory = convertToUnlimitPath(normalizeSeparator(directory));
             FILE_ATTRIBUT attr = getFileAttributes(directory);
-            return (attr & FILE_ATTRIBUT.REPARSE_POINT) != 0;
+            return (int)attr != INVALID_FILE_ATTRIBUTES && (attr & FILE_ATTRIBUT.REPARSE_POINT) != 0;
         }
 
         public static void RemoveReparsePoint(string path)

@@ -234,6 +234,10 @@ namespace ForeignMigratorCore
                     return null;
                 }
             }
+            set
+            {
+                m_toolsDirectory = value;
+            }
         }
 
         private static Version m_zalnotorVersion = null;

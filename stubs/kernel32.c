@@ -6,6 +6,7 @@
  * which Mono reads for SetLastError. Read-only is the owner's write bit. A symbolic link is a reparse point;
  * deleting the reparse point of a link to a folder leaves an empty folder, as Windows leaves a junction.
  */
+#include <ctype.h>
 #include <dirent.h>
 #include <errno.h>
 #include <fcntl.h>
@@ -87,7 +88,8 @@ static void to_path(const uint16_t *w, char *out)
 	}
 	buf[n] = 0;
 
-	/* Under MONO_IOMAP '\\' is the alternative separator, so FileUtils may hand "//?/" as well, even twice. */
+	/* Under MONO_IOMAP '\\' is the alternative separator, so FileUtils may hand "//?/" as well, even twice,
+	   and its createDirectory splits and joins that into a "/?" folder; '?' is no Windows name, so it is dropped. */
 	char *p = buf;
 	size_t o = 0;
 	for (char *c = buf; *c; c++) if (*c == '\\') *c = '/';
@@ -95,6 +97,7 @@ static void to_path(const uint16_t *w, char *out)
 		p += 4;
 		if (strncmp(p, "UNC/", 4) == 0) { p += 4; out[o++] = '/'; out[o++] = '/'; }
 	}
+	while (strncmp(p, "/?/", 3) == 0) p += 2;
 	for (; *p && o + 1 < PATH_MAX; p++) out[o++] = *p;
 	out[o] = 0;
 }
@@ -166,17 +169,18 @@ static int fill_find_data(const char *dir, const char *name, FIND_DATA *data)
 	return 1;
 }
 
-/* '*' and '?' wildcards, as FindFirstFile takes them. */
+/* '*' and '?' wildcards, as FindFirstFile takes them: case is ignored, and a final ".*" also matches no extension. */
 static int wildcard_match(const char *pattern, const char *name)
 {
 	for (; *pattern; pattern++, name++) {
+		if (!*name && strcmp(pattern, ".*") == 0) return 1;
 		if (*pattern == '*') {
 			for (;; name++) {
 				if (wildcard_match(pattern + 1, name)) return 1;
 				if (!*name) return 0;
 			}
 		}
-		if (!*name || (*pattern != '?' && *pattern != *name)) return 0;
+		if (!*name || (*pattern != '?' && tolower((unsigned char)*pattern) != tolower((unsigned char)*name))) return 0;
 	}
 	return !*name;
 }

@@ -28,6 +28,7 @@ namespace ForeignMigratorCore.Logger
 
 		private static readonly string SELECT_FORMAT = "timestamp >= #{0}# and timestamp <= #{1}#";
 		private static readonly string SELECT_WITHLEVEL_FORMAT = "level = {0} and timestamp >= #{1}# and timestamp <= #{2}#";
+		private static readonly string DATE_FORMAT = "yyyy-MM-dd HH:mm:ss.fffffff";
 
 		#endregion Select string
 
@@ -62,8 +63,8 @@ namespace ForeignMigratorCore.Logger
 			{
 				filterStr = String.Format(
 					SELECT_FORMAT,
-					start.ToString(CultureInfo.InvariantCulture),
-					finish.ToString(CultureInfo.InvariantCulture)
+					start.ToString(DATE_FORMAT, CultureInfo.InvariantCulture),
+					finish.ToString(DATE_FORMAT, CultureInfo.InvariantCulture)
 					);
 			}
 			else
@@ -71,8 +72,8 @@ namespace ForeignMigratorCore.Logger
 				filterStr = String.Format(
 					SELECT_WITHLEVEL_FORMAT,
 					level,
-					start.ToString(CultureInfo.InvariantCulture),
-					finish.ToString(CultureInfo.InvariantCulture));
+					start.ToString(DATE_FORMAT, CultureInfo.InvariantCulture),
+					finish.ToString(DATE_FORMAT, CultureInfo.InvariantCulture));
 			}
 
 			DataRow[] selectedItems = m_storage.Select(filterStr);

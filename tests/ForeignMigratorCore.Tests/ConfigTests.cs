@@ -20,12 +20,14 @@ namespace ForeignMigratorCore.Tests
 				string before = MigratorConfig.LogsDirectory;
 				MigratorConfig.WorkDirectory = "/work/dir";
 				MigratorConfig.LogsDirectory = "/var/log/migrator";
+				string tools = MigratorConfig.ToolsDirectory;
+				MigratorConfig.ToolsDirectory = "/opt/tools";
 				Isolated.Return(before, MigratorConfig.PlatformsDirectory, MigratorConfig.TransformersDirectory, MigratorConfig.LogsDirectory,
 					MigratorConfig.ConvertersDirectory, MigratorConfig.ConfigsDirectory, MigratorConfig.LocaleDirectory,
-					MigratorConfig.ServiceDirectory, MigratorConfig.ToolsDirectory);
+					MigratorConfig.ServiceDirectory, tools, MigratorConfig.ToolsDirectory);
 			});
 			Assert.Equal(new object[] { null, "/work/dir/Platforms", "/work/dir/Transformers", "/var/log/migrator", "/work/dir/Converters",
-				"/work/dir/Store", "/work/dir/locale", "/work/dir/Service", "/work/dir/Tools" }, result);
+				"/work/dir/Store", "/work/dir/locale", "/work/dir/Service", "/work/dir/Tools", "/opt/tools" }, result);
 		}
 
 		[Fact]

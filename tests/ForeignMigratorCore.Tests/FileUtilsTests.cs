@@ -64,6 +64,13 @@ namespace ForeignMigratorCore.Tests
 			FileUtils.MoveFile(source, moved, true);
 			Assert.Equal("again", File.ReadAllText(moved));
 
+			// onto another file system the file is copied, then its source deleted
+			string other = Path.Combine("/dev/shm", Guid.NewGuid().ToString("N"));
+			FileUtils.MoveFile(moved, other);
+			Assert.False(File.Exists(moved));
+			Assert.Equal("again", File.ReadAllText(other));
+			FileUtils.MoveFile(other, moved);
+
 			File.SetAttributes(moved, FileAttributes.ReadOnly);
 			FileUtils.DeleteFile(moved);
 			Assert.False(File.Exists(moved));
@@ -82,7 +89,8 @@ namespace ForeignMigratorCore.Tests
 			string list = Path.Combine(m_root, "list");
 
 			Assert.Equal(new[] { ".hidden", "a.txt", "b.log", "noext" }, Names(FileUtils.GetFiles(list)));
-			Assert.Equal(new[] { "a.txt" }, Names(FileUtils.GetFiles(list, "*.txt")));
+			Assert.Equal(new[] { "a.txt" }, Names(FileUtils.GetFiles(list, "*.TXT")));
+			Assert.Equal(new[] { ".hidden", "a.txt", "b.log", "noext" }, Names(FileUtils.GetFiles(list, "*.*")));
 			Assert.Equal(new[] { "a.txt", "b.log" }, Names(FileUtils.GetFiles(list, "?.*")));
 			Assert.Equal(new[] { "noext" }, Names(FileUtils.GetFiles(list, "*.")));
 			Assert.Empty(FileUtils.GetFiles(list, "*.none"));
@@ -119,6 +127,8 @@ namespace ForeignMigratorCore.Tests
 			File.SetAttributes(file, FileAttributes.ReadOnly);
 			FileUtils.RemoveDirectory(x, true);
 			Assert.False(Directory.Exists(x));
+			FileUtils.RemoveDirectory(x, true);
+			Assert.False(FileUtils.IsReparseDir(x));
 		}
 
 		[Fact]
@@ -144,11 +154,21 @@ namespace ForeignMigratorCore.Tests
 			FileUtils.MoveDirectory(source, moved);
 			Assert.False(Directory.Exists(source));
 			Assert.Equal("b", File.ReadAllText(Path.Combine(moved, "deep", "b.txt")));
+			string other = Path.Combine("/dev/shm", Guid.NewGuid().ToString("N"));
+			FileUtils.MoveDirectory(moved, other);
+			FileUtils.MoveDirectory(other, moved);
+			Assert.False(Directory.Exists(other));
+			Assert.Equal("b", File.ReadAllText(Path.Combine(moved, "deep", "b.txt")));
 
-			// into a folder that exists: the contents are merged
+			// into a folder that exists: the contents are merged, replacing files only with overwrite, and the source goes
 			Make("more/c.txt", "c");
-			FileUtils.MoveDirectory(Path.Combine(m_root, "more"), moved);
+			Make("more/deep/b.txt", "new b");
+			string more = Path.Combine(m_root, "more");
+			Assert.Equal(80, Assert.Throws<Win32Exception>(() => FileUtils.MoveDirectory(more, moved)).NativeErrorCode);
+			FileUtils.MoveDirectory(more, moved, true);
+			Assert.False(Directory.Exists(more));
 			Assert.Equal(new[] { "a.txt", "c.txt", "deep" }, Directory.GetFileSystemEntries(moved).Select(Path.GetFileName).OrderBy(n => n));
+			Assert.Equal("new b", File.ReadAllText(Path.Combine(moved, "deep", "b.txt")));
 			Assert.Throws<DirectoryNotFoundException>(() => FileUtils.CopyDirectory(source, copy));
 		}
 

@@ -77,6 +77,9 @@ namespace ForeignMigratorCore.Tests
 			LogData info = Logs.Trace.Select((byte)LogLevel.INFO, DateTime.Now.AddMinutes(-1), DateTime.Now.AddMinutes(1)).Single();
 			Assert.Equal("some details", info.DetailMessage);
 			Assert.Equal(LogLevel.INFO, info.Level);
+			// a period inside one second keeps its fractions
+			Assert.Equal(tag + " info", Logs.Trace.Select(0, info.Date, info.Date).Single().Message);
+			Assert.Empty(Logs.Trace.Select((byte)LogLevel.INFO, info.Date.AddTicks(1), DateTime.Now));
 
 			Assert.Equal(new[] { tag + " admin" }, Logs.Admin.ExtractAll().Select(d => d.Message));
 			Assert.Empty(Logs.Admin.ExtractAll());
