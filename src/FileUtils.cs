@@ -243,7 +243,7 @@ namespace ForeignMigratorCore
             {
                 throw new ArgumentException("fileName");
             }
-            fileName = normalizeSeparator(fileName);
+            fileName = convertToUnlimitPath(normalizeSeparator(fileName));
             bool result = deleteFile(fileName);
             if (!result)
             {
@@ -367,7 +367,10 @@ namespace ForeignMigratorCore
 
             foreach (string directory in GetDirectories(path))
             {
-                DeleteAllFileEntiresFromTree(directory, filenamePatternToDelete);
+                if (!IsReparseDir(directory))
+                {
+                    DeleteAllFileEntiresFromTree(directory, filenamePatternToDelete);
+                }
             }
 
         }
@@ -516,6 +519,11 @@ namespace ForeignMigratorCore
                 }
                 else
                 {
+                    int err = Marshal.GetLastWin32Error();
+                    if (err != ERROR_FILE_NOT_FOUND && err != ERROR_PATH_NOT_FOUND)
+                    {
+                        throw new Win32Exception(err);
+                    }
                     return;
                 }
             }
@@ -577,7 +585,7 @@ namespace ForeignMigratorCore
 
             if (searchPattern == "*.")
             {
-                return GetDirectories(path);
+                return Array.FindAll(GetDirectories(path), delegate(string directory) { return Path.GetExtension(directory) == String.Empty; });
             }
 
             ArrayList result = new ArrayList();            
@@ -745,7 +753,7 @@ namespace ForeignMigratorCore
 
         public static void RemoveReparsePoint(string path)
         {
-            IntPtr handle = createFile(path, ACCESS.GENERIC_WRITE, FILE_SHARE.WRITE, IntPtr.Zero, CREATION_DISPOSITION.OPEN_EXISTING, FILE_ATTRIBUT.BACKUP_SEMANTICS | FILE_ATTRIBUT.OPEN_REPARSE_POINT, IntPtr.Zero);
+            IntPtr handle = createFile(convertToUnlimitPath(normalizeSeparator(path)), ACCESS.GENERIC_WRITE, FILE_SHARE.WRITE, IntPtr.Zero, CREATION_DISPOSITION.OPEN_EXISTING, FILE_ATTRIBUT.BACKUP_SEMANTICS | FILE_ATTRIBUT.OPEN_REPARSE_POINT, IntPtr.Zero);
             if (handle.ToInt64() == INVALID_HANDLE_VALUE)
             {
                 checkWin32Error();
@@ -883,7 +891,7 @@ namespace ForeignMigratorCore
                 pathList = path.Split(separators);
             }
             bool result;
-            string tmpPath = m_extendLimitPrefix + pathList[0] + Path.DirectorySeparatorChar;
+            string tmpPath = (path.IndexOf(m_extendUNCLimitPrefix) == 0 ? m_extendUNCLimitPrefix : m_extendLimitPrefix) + pathList[0] + Path.DirectorySeparatorChar;
             for (int i = 1; i < pathList.Length; ++i)
             {
                 if (pathList[i] != String.Empty)
@@ -948,7 +956,7 @@ namespace ForeignMigratorCore
             {
                 throw new ArgumentException("path");
             }
-            if (path.IndexOf(m_extendLimitPrefix) == 0)
+            if (path.IndexOf(m_extendLimitPrefix) == 0 && path.IndexOf(m_extendUNCLimitPrefix) != 0)
             {
                 return path.Replace(m_extendLimitPrefix, String.Empty);
             }

@@ -16,7 +16,7 @@ namespace ForeignMigratorCore
 				case MigrLogType.AppendToLog:
 				case MigrLogType.CreateLog:
 					string directory = Path.GetDirectoryName(path);
-					if (!Directory.Exists(directory))
+					if (directory != String.Empty && !Directory.Exists(directory))
 					{
 						Directory.CreateDirectory(directory);
 					}

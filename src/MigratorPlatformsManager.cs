@@ -139,6 +139,7 @@ namespace ForeignMigratorCore
                         {
                             Logger.Logger.Debug(e.ToString());
                         }
+                        m_platformMap = null;
                         throw;
                     }
                 }

@@ -30,9 +30,12 @@ namespace ForeignMigratorCore
 		/// <returns>Configuration or <code>null</code> if there is none</returns>
 		public NetworkAdapterConfiguration Configure()
 		{
-			ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT * FROM Win32_NetworkAdapterConfiguration WHERE Index = " + Index);
-			foreach (ManagementObject mo in searcher.Get())
-				return new NetworkAdapterConfiguration(mo);
+			using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT * FROM Win32_NetworkAdapterConfiguration WHERE Index = " + Index))
+			using (ManagementObjectCollection configurations = searcher.Get())
+			{
+				foreach (ManagementObject mo in configurations)
+					return new NetworkAdapterConfiguration(mo);
+			}
 			return null;
 		}
 

@@ -36,6 +36,8 @@ namespace ForeignMigratorCore
 			ManagementObjectCollection mgntObjCollection = mgntObjSearcher.Get();			
 			foreach (ManagementObject mo in mgntObjCollection)
 				adapters.Add(new NetworkAdapter(mo));
+			mgntObjCollection.Dispose();
+			mgntObjSearcher.Dispose();
 		}
 		protected ArrayList adapters = new ArrayList();
 

@@ -141,6 +141,7 @@ namespace ForeignMigratorCore
 								catch (ArgumentException)
 								{
 									string txt = String.Format("An entry with the same key already exist. Keyword: \"{0}\". Phrase: \"{1}\". File: {2}", keyword, phrase, lanuageFile);
+									Logger.Logger.Warning(txt);
 								}
 							}
 							break;

@@ -27,6 +27,7 @@ namespace ForeignMigratorCore
                 process.WaitForExit();
                 exitCode = process.ExitCode;
                 stdErr = errText;
+                process.Dispose();
             }
             catch (Exception ex)
             {

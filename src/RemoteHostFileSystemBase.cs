@@ -26,7 +26,7 @@ namespace ForeignMigratorCore
 		[DllImport("kernel32")]
 		internal extern static uint GetLastError();
 		[DllImport("kernel32")]
-		internal extern unsafe static uint FormatMessageA(uint dwFlags, IntPtr lpSource, uint dwMessageId, uint dwLanguageId, ref string lpBuffer, uint nSize, string[] Arguments);
+		internal extern unsafe static uint FormatMessageA(uint dwFlags, IntPtr lpSource, uint dwMessageId, uint dwLanguageId, System.Text.StringBuilder lpBuffer, uint nSize, string[] Arguments);
 		
 		protected IPAddress ipAddress;
 		protected string user;
@@ -84,7 +84,9 @@ namespace ForeignMigratorCore
 		{
 			string message = null;
 			string errorInfo = System.String.Format("errorCode = {0}", errorCode);
-			FormatMessageA(FORMAT_MESSAGE_ALLOCATE_BUFFER | FORMAT_MESSAGE_FROM_SYSTEM | FORMAT_MESSAGE_IGNORE_INSERTS, IntPtr.Zero, errorCode, 0, ref message, 0, null);
+			System.Text.StringBuilder buffer = new System.Text.StringBuilder(512);
+			if (FormatMessageA(FORMAT_MESSAGE_FROM_SYSTEM | FORMAT_MESSAGE_IGNORE_INSERTS, IntPtr.Zero, errorCode, 0, buffer, (uint)buffer.Capacity, null) != 0)
+				message = buffer.ToString();
 			if (message != null)
 				throw new Exception(message + " " + errorInfo);
 			else
@@ -163,7 +165,7 @@ namespace ForeignMigratorCore
 						workInLocalMachine = false;
 					}
 				} catch (Exception ex) {
-					Msc.HandleException(ex, false);
+					Msc.HandleException(ex);
 				}
 			}
 		}

@@ -27,6 +27,7 @@
 #define ERROR_GEN_FAILURE 31
 #define ERROR_FILE_EXISTS 80
 #define ERROR_INVALID_PARAMETER 87
+#define ERROR_INSUFFICIENT_BUFFER 122
 #define ERROR_DIR_NOT_EMPTY 145
 #define ERROR_ALREADY_EXISTS 183
 #define ERROR_MR_MID_NOT_FOUND 317
@@ -416,15 +417,16 @@ static const struct { uint32_t code; const char *text; } messages[] = {
 	{ ERROR_NOT_A_REPARSE_POINT, "The file or directory is not a reparse point." },
 };
 
-/* Only FORMAT_MESSAGE_ALLOCATE_BUFFER | FORMAT_MESSAGE_FROM_SYSTEM: *buffer gets a malloc'ed message. */
+/* Only FORMAT_MESSAGE_FROM_SYSTEM: the message goes into the caller's buffer of size chars. */
 uint32_t FormatMessageA(uint32_t flags, const void *source, uint32_t messageId, uint32_t languageId,
-	char **buffer, uint32_t size, void *arguments)
+	char *buffer, uint32_t size, void *arguments)
 {
-	if (!(flags & FORMAT_MESSAGE_ALLOCATE_BUFFER) || !buffer) return fail(ERROR_INVALID_PARAMETER);
+	if ((flags & FORMAT_MESSAGE_ALLOCATE_BUFFER) || !buffer) return fail(ERROR_INVALID_PARAMETER);
 	for (size_t i = 0; i < sizeof messages / sizeof messages[0]; i++) {
 		if (messages[i].code == messageId) {
-			*buffer = strdup(messages[i].text);
-			return (uint32_t)strlen(*buffer);
+			if (strlen(messages[i].text) >= size) return fail(ERROR_INSUFFICIENT_BUFFER);
+			strcpy(buffer, messages[i].text);
+			return (uint32_t)strlen(buffer);
 		}
 	}
 	return fail(ERROR_MR_MID_NOT_FOUND);

@@ -10,6 +10,7 @@ namespace ForeignMigratorCore.Logger
 		public const string DOMAIN_LOGGER = "DomainLogger";
 		private const string DOMAIN_LOGDATA = "DomainLogData";
 
+		[ThreadStatic]
 		private static bool m_dowrite = false;
 
 		static CrossDomainLogWriter m_trace;

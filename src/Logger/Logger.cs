@@ -176,7 +176,10 @@ namespace ForeignMigratorCore.Logger
 			{
 				get
 				{
-					return getSession(m_currentSessionId);
+					lock (typeof(SessionList))
+					{
+						return getSession(m_currentSessionId);
+					}
 				}
 			}
 

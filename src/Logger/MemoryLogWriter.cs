@@ -163,7 +163,7 @@ namespace ForeignMigratorCore.Logger
 		{
 			return new LogData(
 				(LogLevel)dataRow["level"],
-				(string)dataRow["message"],
+				dataRow.IsNull("message") ? null : (string)dataRow["message"],
 				dataRow.IsNull("details") ? null : (string)dataRow["details"],
 				(DateTime)dataRow["timestamp"]
 				);

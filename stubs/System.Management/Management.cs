@@ -131,7 +131,7 @@ namespace System.Management
 		}
 	}
 
-	public class ManagementObjectCollection : IEnumerable
+	public class ManagementObjectCollection : IEnumerable, IDisposable
 	{
 		private readonly List<ManagementObject> m_objects;
 
@@ -149,9 +149,13 @@ namespace System.Management
 		{
 			return m_objects.GetEnumerator();
 		}
+
+		public void Dispose()
+		{
+		}
 	}
 
-	public class ManagementObjectSearcher
+	public class ManagementObjectSearcher : IDisposable
 	{
 		private static readonly Regex s_query = new Regex(@"^\s*SELECT\s+\*\s+FROM\s+(\w+)(?:\s+WHERE\s+(.*))?$",
 			RegexOptions.IgnoreCase | RegexOptions.Singleline);
@@ -176,6 +180,10 @@ namespace System.Management
 				result = result.FindAll(where.Matches);
 			}
 			return new ManagementObjectCollection(result);
+		}
+
+		public void Dispose()
+		{
 		}
 	}
 

@@ -179,7 +179,12 @@ namespace ForeignMigratorCore.Tests
 			Make("t/keep.txt", "");
 			Make("t/s/b.tmp", "");
 			Make("t/s/s2/c.tmp", "");
+			// a linked folder is a reparse point: what lies behind it is outside the tree
+			string outside = Make("outside/d.tmp", "");
+			Process.Start("ln", "-s \"" + Path.GetDirectoryName(outside) + "\" \"" + Path.Combine(m_root, "t", "link") + "\"").WaitForExit();
 			FileUtils.DeleteAllFileEntiresFromTree(Path.Combine(m_root, "t"), "*.tmp");
+			Assert.True(File.Exists(outside));
+			File.Delete(Path.Combine(m_root, "t", "link"));
 			Assert.Equal(new[] { "keep.txt" }, Directory.GetFiles(Path.Combine(m_root, "t"), "*", SearchOption.AllDirectories).Select(Path.GetFileName));
 			Assert.Throws<ArgumentException>(() => FileUtils.DeleteAllFileEntiresFromTree(m_root, ""));
 		}

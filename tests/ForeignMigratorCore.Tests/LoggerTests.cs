@@ -83,6 +83,9 @@ namespace ForeignMigratorCore.Tests
 
 			Assert.Equal(new[] { tag + " admin" }, Logs.Admin.ExtractAll().Select(d => d.Message));
 			Assert.Empty(Logs.Admin.ExtractAll());
+			// an event with details alone is read back with no message
+			L.Admin(null, tag + " details");
+			Assert.Null(Logs.Admin.ExtractAll().Single().Message);
 			Logs.Trace.Clear();
 			Assert.Empty(Logs.Messages(Logs.Trace, 0));
 		}
@@ -121,6 +124,12 @@ namespace ForeignMigratorCore.Tests
 			AdminFileLog.AddFormattedEntry("admin {0}", "formatted");
 			AdminFileLog.AddSeparationLine1();
 			AdminFileLog.CloseLog();
+			// a bare file name is a file in the current folder
+			string bare = Guid.NewGuid().ToString("N") + ".log";
+			AdminFileLog.InitLog(bare, MigrLogType.CreateLog);
+			AdminFileLog.CloseLog();
+			Assert.True(File.Exists(bare));
+			File.Delete(bare);
 
 			Assert.Equal(new[] { "plain entry", "raw entry", "1 of 2", new string('-', 50), new string('=', 50) }, Logs.Messages(Logs.Trace, LogLevel.Info));
 			Assert.Equal(new[] { "admin entry", "admin formatted", new string('-', 50) }, Logs.Messages(Logs.Admin, LogLevel.TechInfo));

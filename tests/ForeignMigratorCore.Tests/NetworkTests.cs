@@ -91,6 +91,8 @@ namespace ForeignMigratorCore.Tests
 				directory.Delete(folderCopy);
 				Assert.False(directory.Exists(folderCopy));
 			}
+			// a host that cannot be resolved is an error, not this machine
+			Assert.ThrowsAny<System.Net.Sockets.SocketException>(() => new RemoteHostFile("no-such-host.invalid", "user", "password"));
 		}
 
 		[Fact]

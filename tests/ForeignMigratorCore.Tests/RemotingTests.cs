@@ -68,19 +68,24 @@ namespace ForeignMigratorCore.Tests
 
 		readonly Service m_service = new Service();
 		readonly Spy m_spy = new Spy();
-		readonly TcpServerChannel m_server;
+		TcpServerChannel m_server;
 		TcpClientChannel m_client;
 		readonly string m_url;
 
 		public RemotingTests()
 		{
-			SecureServerChannelSinkProvider serverProvider = new SecureServerChannelSinkProvider(new Checker());
-			serverProvider.Next = new BinaryServerFormatterSinkProvider();
-			m_server = new TcpServerChannel(new Hashtable { { "name", "server-" + Guid.NewGuid() }, { "port", 0 }, { "bindTo", "127.0.0.1" }, { "machineName", "127.0.0.1" } }, serverProvider);
-			ChannelServices.RegisterChannel(m_server, false);
+			StartServer(0);
 			string uri = "service-" + Guid.NewGuid();
 			RemotingServices.Marshal(m_service, uri);
 			m_url = m_server.GetUrlsForUri(uri)[0];
+		}
+
+		void StartServer(int port)
+		{
+			SecureServerChannelSinkProvider serverProvider = new SecureServerChannelSinkProvider(new Checker());
+			serverProvider.Next = new BinaryServerFormatterSinkProvider();
+			m_server = new TcpServerChannel(new Hashtable { { "name", "server-" + Guid.NewGuid() }, { "port", port }, { "bindTo", "127.0.0.1" }, { "machineName", "127.0.0.1" } }, serverProvider);
+			ChannelServices.RegisterChannel(m_server, false);
 		}
 
 		public void Dispose()
@@ -127,6 +132,13 @@ namespace ForeignMigratorCore.Tests
 			Assert.Equal("THIRD!", ((Service)Activator.GetObject(typeof(Service), m_url)).Shout("third"));
 			Assert.Equal(new[] { "1", "7", "3", "3", "3" }, m_spy.Requests.Select(r => r.Key));
 			Assert.Equal(3, m_service.Calls);
+
+			// a server started again on its port knows the session no more: that call fails, the next gets a new key
+			ChannelServices.UnregisterChannel(m_server);
+			StartServer(new Uri(m_url).Port);
+			Assert.IsAssignableFrom<RemotingException>(Record.Exception(() => service.Shout("lost")));
+			Assert.Equal("FOURTH!", service.Shout("fourth"));
+			Assert.Equal(new[] { "1", "7", "3", "3", "3", "3", "1", "7", "3" }, m_spy.Requests.Select(r => r.Key));
 		}
 
 		[Fact]

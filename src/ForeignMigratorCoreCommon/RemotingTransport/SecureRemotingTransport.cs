@@ -246,6 +246,7 @@ namespace ForeignMigratorCoreCommon.RemotingTransport
         private void ClearSharedKey()
         {
             m_provider = null;
+            m_sharedKeyStorage.ClearAlgorithmSettings();
         }
 
         private Stream SetupEncryptedMessage(ITransportHeaders requestHeaders, Stream requestStream)
@@ -437,6 +438,16 @@ namespace ForeignMigratorCoreCommon.RemotingTransport
                 {
                     if (locked)
                         Monitor.Exit(this.SyncRoot);
+                }
+            }
+
+            public void ClearAlgorithmSettings()
+            {
+                lock (this.SyncRoot)
+                {
+                    this.m_key = null;
+                    this.m_iv = null;
+                    this.IsCredentialsChecked = false;
                 }
             }
         }

@@ -167,7 +167,10 @@ namespace ForeignMigratorCoreCommon.RemotingTransport
 
                         m_credentialsChecker.CheckCredentials(login, password);
 
-                        m_clientSession[sessionId].IsAuthorized = true;
+                        lock (m_sessionsLock)
+                        {
+                            m_clientSession[sessionId].IsAuthorized = true;
+                        }
                     }
                     catch (MigratorException exc)
                     {
