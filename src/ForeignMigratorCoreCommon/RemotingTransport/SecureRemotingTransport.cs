@@ -112,12 +112,12 @@ namespace ForeignMigratorCoreCommon.RemotingTransport
 
         public void AsyncProcessRequest(IClientChannelSinkStack sinkStack, IMessage msg, ITransportHeaders headers, Stream stream)
         {
-            throw new System.NotSupportedException();
+            throw new NotSupportedException();
         }
 
         public void AsyncProcessResponse(IClientResponseChannelSinkStack sinkStack, object state, ITransportHeaders headers, Stream stream)
         {
-            throw new System.NotSupportedException();
+            throw new NotSupportedException();
         }
 
         public Stream GetRequestStream(IMessage msg, ITransportHeaders headers)
@@ -175,20 +175,20 @@ namespace ForeignMigratorCoreCommon.RemotingTransport
 
         private void CreateSharedKeyRequest(ITransportHeaders requestHeaders)
         {
-            requestHeaders["sc_TransactionType"] = "1";
+            requestHeaders[CommonHeaders.Transaction] = ((byte)SecureTransaction.SendingPublicKey).ToString();
 
             this.setupDefaultSessionHeaders(requestHeaders);
 
-            requestHeaders["sc_PublicKey"] = m_rsaProvider.ToXmlString(false);
-            requestHeaders["sc_Algorithm"] = m_sharedKeyStorage.Algorithm;
-            requestHeaders["sc_Oaep"] = this.m_oaep.ToString();
+            requestHeaders[CommonHeaders.PublicKey] = m_rsaProvider.ToXmlString(false);
+            requestHeaders[CommonHeaders.Algorithm] = m_sharedKeyStorage.Algorithm;
+            requestHeaders[CommonHeaders.Oaep] = this.m_oaep.ToString();
         }
 
         private Stream DecryptResponse(Stream responseStream, ITransportHeaders responseHeaders)
         {
             try
             {
-                if (responseHeaders != null && 4 == Convert.ToInt32((string)responseHeaders["sc_TransactionType"]))
+                if (responseHeaders != null && (byte)SecureTransaction.SendingEncryptedResult == Convert.ToInt32((string)responseHeaders[CommonHeaders.Transaction]))
                 {
                     Stream decrypted = CryptoHelper.GetDecryptedStream(responseStream, m_provider);
                     responseStream.Close();
@@ -205,8 +205,8 @@ namespace ForeignMigratorCoreCommon.RemotingTransport
      
         private SymmetricAlgorithm ProcessSharedKeyResponse(ITransportHeaders responseHeaders)
         {
-            string encryptedKey = (string)responseHeaders["sc_SharedKey"];
-            string encryptedIV = (string)responseHeaders["sc_SharedIV"];
+            string encryptedKey = (string)responseHeaders[CommonHeaders.SharedKey];
+            string encryptedIV = (string)responseHeaders[CommonHeaders.SharedIV];
 
             if (string.IsNullOrEmpty(encryptedKey))
                 throw new SecureRemotingException("Expected shared key from server.");
@@ -214,7 +214,7 @@ namespace ForeignMigratorCoreCommon.RemotingTransport
             if (string.IsNullOrEmpty(encryptedIV))
                 throw new SecureRemotingException("Expected shared IV from server.");
 
-            string encryptedSessionId = (string)responseHeaders["sc_SessionId"];
+            string encryptedSessionId = (string)responseHeaders[CommonHeaders.Id];
 
             if (string.IsNullOrEmpty(encryptedSessionId))
                 throw new SecureRemotingProtocolViolationException("Expected session Id from server.");
@@ -253,7 +253,7 @@ namespace ForeignMigratorCoreCommon.RemotingTransport
         {
             requestStream = CryptoHelper.GetEncryptedStream(requestStream, m_provider);
 
-            requestHeaders["sc_TransactionType"] = "3";
+            requestHeaders[CommonHeaders.Transaction] = ((byte)SecureTransaction.SendingEncryptedMessage).ToString();
             this.setupDefaultSessionHeaders(requestHeaders);
            
             return requestStream;
@@ -261,16 +261,16 @@ namespace ForeignMigratorCoreCommon.RemotingTransport
 
         private void setupUnsecureMessage(ITransportHeaders requestHeaders)
         {
-            requestHeaders["sc_TransactionType"] = "5";
+            requestHeaders[CommonHeaders.Transaction] = ((byte)SecureTransaction.SendingUnsecureMessage).ToString();
             this.setupDefaultSessionHeaders(requestHeaders);
         }
 
         private void setupDefaultSessionHeaders(ITransportHeaders requestHeaders)
         {
             if (m_sharedKeyStorage.SessionId != null)
-                requestHeaders["sc_SessionId"] = m_sharedKeyStorage.SessionId.Value.ToString();
+                requestHeaders[CommonHeaders.Id] = m_sharedKeyStorage.SessionId.Value.ToString();
 
-            requestHeaders["sc_MigrationSessionId"] = this.m_migrationSessionId.ToString();
+            requestHeaders[CommonHeaders.MigrationId] = this.m_migrationSessionId.ToString();
         }
 
         private bool ProcessEncryptedMessage(IMessage msg, ITransportHeaders requestHeaders, Stream requestStream, out ITransportHeaders responseHeaders, out Stream responseStream)
@@ -326,22 +326,22 @@ namespace ForeignMigratorCoreCommon.RemotingTransport
                 TransportHeaders headers = new TransportHeaders();
                 MemoryStream requestStream = new MemoryStream();
 
-                headers["sc_TransactionType"] = "7";
+                headers[CommonHeaders.Transaction] = ((byte)SecureTransaction.SendingCredentials).ToString();
                 this.setupDefaultSessionHeaders(headers);
-                headers["sc_Login"] = CryptoHelper.GetEncryptedString(m_login, m_provider);
-                headers["sc_Password"] = CryptoHelper.GetEncryptedString(m_password, m_provider);
+                headers[CommonHeaders.Login] = CryptoHelper.GetEncryptedString(m_login, m_provider);
+                headers[CommonHeaders.Password] = CryptoHelper.GetEncryptedString(m_password, m_provider);
 
                 ITransportHeaders responseHeaders;
                 Stream responseStream;
 
                 m_nextSink.ProcessMessage(msg, headers, requestStream, out responseHeaders, out responseStream);
 
-                string errorMessage = (string)responseHeaders["sc_ErrorType"];
+                string errorMessage = (string)responseHeaders[CommonHeaders.ErrorType];
                 
                 if (!string.IsNullOrEmpty(errorMessage))
                 {
                     Logger.Debug(errorMessage + " was thrown on server side.");
-                    throw new ForeignMigratorCore.InvalidUserLoginPasswordException();
+                    throw new InvalidUserLoginPasswordException();
                 }
 
                 m_sharedKeyStorage.IsCredentialsChecked = true;
@@ -367,21 +367,10 @@ namespace ForeignMigratorCoreCommon.RemotingTransport
             {
                 get
                 {
-                    bool locked = false;
-                    bool result;
-
-                    try
+                    lock (this.SyncRoot)
                     {
-                        Monitor.Enter(this.SyncRoot, ref locked);
-                        result = this.m_key != null && this.m_iv != null;
+                        return this.m_key != null && this.m_iv != null;
                     }
-                    finally
-                    {
-                        if (locked)
-                            Monitor.Exit(this.SyncRoot);
-                    }
-
-                    return result;
                 }
             }
 
@@ -401,43 +390,25 @@ namespace ForeignMigratorCoreCommon.RemotingTransport
 
             public void StoreAlgorithmSettings(SymmetricAlgorithm symAlg)
             {
-                bool locked = false;
-
-                try
+                lock (this.SyncRoot)
                 {
-                    Monitor.Enter(this.SyncRoot, ref locked);
-
                     if (this.IsSettingsStored)
                         return;
 
                     this.m_iv = symAlg.IV;
                     this.m_key = symAlg.Key;
                 }
-                finally
-                {
-                    if (locked)
-                        Monitor.Exit(this.SyncRoot);
-                }
             }
 
             public void RestoreAlgorithmSettings(SymmetricAlgorithm symAlg)
             {
-                bool locked = false;
-
-                try
+                lock (this.SyncRoot)
                 {
-                    Monitor.Enter(this.SyncRoot, ref locked);
-
                     if (!this.IsSettingsStored)
                         return;
 
                     symAlg.IV = m_iv;
                     symAlg.Key = m_key;
-                }
-                finally
-                {
-                    if (locked)
-                        Monitor.Exit(this.SyncRoot);
                 }
             }
 
