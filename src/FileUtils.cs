@@ -90,7 +90,7 @@ namespace ForeignMigratorCore
             FILE_SHARE dwShareMode,
             IntPtr lpSecurityAttributes,
             CREATION_DISPOSITION dwCreationDisposition,
-            FILE_ATTRIBUT dwFlagsAndAttributes,
+            FILE_ATTRIBUTE dwFlagsAndAttributes,
             IntPtr hTemplateFile
         );
 
@@ -107,12 +107,12 @@ namespace ForeignMigratorCore
         );
 
         [DllImport("kernel32.dll", EntryPoint = "GetFileAttributesW", CharSet = CharSet.Unicode, SetLastError = true)]
-        static extern FILE_ATTRIBUT getFileAttributes(
+        static extern FILE_ATTRIBUTE getFileAttributes(
             [MarshalAs(UnmanagedType.LPWStr)] string lpFileName
         );
 
         [DllImport("kernel32.dll", EntryPoint = "CloseHandle", CharSet = CharSet.Unicode, SetLastError = true)]
-        static extern FILE_ATTRIBUT closeHandle(
+        static extern bool closeHandle(
             IntPtr hObject
         );
 
@@ -125,9 +125,9 @@ namespace ForeignMigratorCore
             }
         }
 
-        static bool isValdFindFileHandle(IntPtr findFile)
+        static bool isValidFindFileHandle(IntPtr findFile)
         {
-            return findFile != System.IntPtr.Zero && findFile.ToInt64() != -1;
+            return findFile != IntPtr.Zero && findFile.ToInt64() != INVALID_HANDLE_VALUE;
         }
 
         // Methods
@@ -144,7 +144,7 @@ namespace ForeignMigratorCore
             }
             WIN32_FIND_DATA findData;
             IntPtr findFile = findFirstFile(convertToUnlimitPath(normalizeSeparator(fileName)), out findData);
-            if (!isValdFindFileHandle(findFile))
+            if (!isValidFindFileHandle(findFile))
             {
                 int err = Marshal.GetLastWin32Error();
                 if (err != ERROR_FILE_NOT_FOUND && err != ERROR_PATH_NOT_FOUND)
@@ -306,7 +306,7 @@ namespace ForeignMigratorCore
             WIN32_FIND_DATA findData;
 
             IntPtr findFile = findFirstFile(pathBuf, out findData);
-            if (isValdFindFileHandle(findFile))
+            if (isValidFindFileHandle(findFile))
             {
                 try
                 {
@@ -381,7 +381,7 @@ namespace ForeignMigratorCore
             WIN32_FIND_DATA findData;
             string pathBuf = directoryName[directoryName.Length - 1] == '\\' ? directoryName + "*" : directoryName + "\\*";
             IntPtr findFile = findFirstFile(convertToUnlimitPath(pathBuf), out findData);
-            if (!isValdFindFileHandle(findFile))
+            if (!isValidFindFileHandle(findFile))
             {
                 int err = Marshal.GetLastWin32Error();
                 if (err != ERROR_PATH_NOT_FOUND)
@@ -492,7 +492,7 @@ namespace ForeignMigratorCore
                 WIN32_FIND_DATA findData;
                 string pathBuf = directoryName[directoryName.Length - 1] == '\\' ? directoryName + "*" : directoryName + "\\*";
                 IntPtr findFile = findFirstFile(pathBuf, out findData);
-                if (isValdFindFileHandle(findFile))
+                if (isValidFindFileHandle(findFile))
                 {
                     try
                     {
@@ -595,7 +595,7 @@ namespace ForeignMigratorCore
                 searchPattern == null || searchPattern == string.Empty ? "*" : searchPattern
             );
             IntPtr findFile = findFirstFile(pathBuf, out findData);
-            if (isValdFindFileHandle(findFile))
+            if (isValidFindFileHandle(findFile))
             {
                 try
                 {
@@ -747,34 +747,34 @@ namespace ForeignMigratorCore
                 throw new ArgumentException("reparseDirName");
             }
             directory = convertToUnlimitPath(normalizeSeparator(directory));
-            FILE_ATTRIBUT attr = getFileAttributes(directory);
-            return (int)attr != INVALID_FILE_ATTRIBUTES && (attr & FILE_ATTRIBUT.REPARSE_POINT) != 0;
+            FILE_ATTRIBUTE attr = getFileAttributes(directory);
+            return (int)attr != INVALID_FILE_ATTRIBUTES && (attr & FILE_ATTRIBUTE.REPARSE_POINT) != 0;
         }
 
         public static void RemoveReparsePoint(string path)
         {
-            IntPtr handle = createFile(convertToUnlimitPath(normalizeSeparator(path)), ACCESS.GENERIC_WRITE, FILE_SHARE.WRITE, IntPtr.Zero, CREATION_DISPOSITION.OPEN_EXISTING, FILE_ATTRIBUT.BACKUP_SEMANTICS | FILE_ATTRIBUT.OPEN_REPARSE_POINT, IntPtr.Zero);
+            IntPtr handle = createFile(convertToUnlimitPath(normalizeSeparator(path)), ACCESS.GENERIC_WRITE, FILE_SHARE.WRITE, IntPtr.Zero, CREATION_DISPOSITION.OPEN_EXISTING, FILE_ATTRIBUTE.BACKUP_SEMANTICS | FILE_ATTRIBUTE.OPEN_REPARSE_POINT, IntPtr.Zero);
             if (handle.ToInt64() == INVALID_HANDLE_VALUE)
             {
                 checkWin32Error();
             }
-            IntPtr reapBufPtr = IntPtr.Zero;
+            IntPtr reparseBufPtr = IntPtr.Zero;
             try
             {
-                REPARSE_GUID_DATA_BUFFER reapBuf;
-                reapBuf.ReparseTag = IO_REPARSE_TAG_MOUNT_POINT;
-                reapBuf.ReparseDataLength = 0;
-                reapBuf.ReparseGuid = Guid.Empty;
-                reapBuf.Reserved = 0;
+                REPARSE_GUID_DATA_BUFFER reparseBuf;
+                reparseBuf.ReparseTag = IO_REPARSE_TAG_MOUNT_POINT;
+                reparseBuf.ReparseDataLength = 0;
+                reparseBuf.ReparseGuid = Guid.Empty;
+                reparseBuf.Reserved = 0;
 
-                reapBufPtr = Marshal.AllocHGlobal(Marshal.SizeOf(reapBuf));
-                Marshal.StructureToPtr(reapBuf, reapBufPtr, true);
+                reparseBufPtr = Marshal.AllocHGlobal(Marshal.SizeOf(reparseBuf));
+                Marshal.StructureToPtr(reparseBuf, reparseBufPtr, true);
 
-                uint bytesReturns;
-                uint inBufferSizeBuf = System.Convert.ToUInt32(Marshal.SizeOf(reapBuf));
+                uint bytesReturned;
+                uint inBufferSizeBuf = System.Convert.ToUInt32(Marshal.SizeOf(reparseBuf));
 
                 uint controlCode = CTL_CODE(9 /* File system */, 43, 0 /*method buffered*/, 0 /*FILE_ANY_ACCESS*/);
-                if (!deviceIoControl(handle, controlCode, reapBufPtr, inBufferSizeBuf, IntPtr.Zero, 0, out bytesReturns, IntPtr.Zero))
+                if (!deviceIoControl(handle, controlCode, reparseBufPtr, inBufferSizeBuf, IntPtr.Zero, 0, out bytesReturned, IntPtr.Zero))
                 {
                     throw new Exception(String.Format("Cannot remove reparse point '{0}'!", path), new Win32Exception());
                 }
@@ -782,9 +782,9 @@ namespace ForeignMigratorCore
             finally
             {
                 closeHandle(handle);
-                if (reapBufPtr != IntPtr.Zero)
+                if (reparseBufPtr != IntPtr.Zero)
                 {
-                    Marshal.FreeHGlobal(reapBufPtr);
+                    Marshal.FreeHGlobal(reparseBufPtr);
                 }
             }
         }
@@ -1015,7 +1015,7 @@ namespace ForeignMigratorCore
         }
 
         [Flags]
-        enum FILE_ATTRIBUT : uint
+        enum FILE_ATTRIBUTE : uint
         {
             READONLY            = 0x00000001,
             HIDDEN              = 0x00000002,
