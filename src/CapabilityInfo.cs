@@ -23,18 +23,17 @@ namespace ForeignMigratorCore
 
         public void AddComponent(string name, string value, bool addUniqueOnly)
         {
-            CapabilityInfo.Setting settingFind;
-            if (addUniqueOnly && (settingFind = m_components.Find(
-                delegate(CapabilityInfo.Setting setting)
+            if (addUniqueOnly && m_components.Find(
+                delegate(Setting setting)
                 {
                     return setting.Name == name && setting.Value == value;
-                })) != null)
+                }) != null)
             {
                 // component already exists
                 return;
             } // end unique component adding
 
-            m_components.Add(new CapabilityInfo.Setting(name, value));
+            m_components.Add(new Setting(name, value));
         }
 
         public void AddComponent(string name, string value)
@@ -44,17 +43,17 @@ namespace ForeignMigratorCore
 
         public void AddResource(string name, string value)
         {
-            m_resources.Add(new CapabilityInfo.Setting(name, value));
+            m_resources.Add(new Setting(name, value));
         }
 
         public void AddMisc(string name, string value)
         {
-            m_misc.Add(new CapabilityInfo.Setting(name, value));
+            m_misc.Add(new Setting(name, value));
         }
 
         public void AddDatabaseServer(string type, string host, string port, bool local, string version)
         {
-            m_databaseServers.Add(new CapabilityInfo.DatabaseServerInfo(type, host, port, local, version));
+            m_databaseServers.Add(new DatabaseServerInfo(type, host, port, local, version));
         }
 
         private sealed class Setting
@@ -95,10 +94,10 @@ namespace ForeignMigratorCore
             xmlWriter.WriteEndElement();
         }
 
-        private void WriteSettingsToXml(XmlWriter xmlWriter, string nodeName, string childNodeName, List<CapabilityInfo.Setting> settings)
+        private void WriteSettingsToXml(XmlWriter xmlWriter, string nodeName, string childNodeName, List<Setting> settings)
         {
             xmlWriter.WriteStartElement(nodeName);
-            foreach (CapabilityInfo.Setting setting in settings)
+            foreach (Setting setting in settings)
             {
                 xmlWriter.WriteStartElement(childNodeName);
                 xmlWriter.WriteElementString("name", setting.Name);
@@ -108,10 +107,10 @@ namespace ForeignMigratorCore
             xmlWriter.WriteEndElement();
         }
 
-        private void WriteDatabaseServersToXml(XmlWriter xmlWriter, List<CapabilityInfo.DatabaseServerInfo> dbServers)
+        private void WriteDatabaseServersToXml(XmlWriter xmlWriter, List<DatabaseServerInfo> dbServers)
         {
             xmlWriter.WriteStartElement("database-servers");
-            foreach (CapabilityInfo.DatabaseServerInfo dbServer in dbServers)
+            foreach (DatabaseServerInfo dbServer in dbServers)
             {
                 xmlWriter.WriteStartElement("database-server");
                 xmlWriter.WriteElementString("type", dbServer.Type);

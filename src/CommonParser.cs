@@ -63,7 +63,7 @@ namespace ForeignMigratorCore
 		protected override bool isOpenLineComment(string data, int position)
 		{
 			if (data[position] == '#') return true;
-			if (data.Length > position + 1 & data[position] == '/' && data[position + 1] == data[position]) return true;
+			if (data.Length > position + 1 && data[position] == '/' && data[position + 1] == data[position]) return true;
 			return false;
 		}
 

@@ -260,7 +260,7 @@ namespace ForeignMigratorCore
                             String versionString = (String)parentKey.GetValue("PRODUCT_VERSION");
                             if (versionString != null)
                             {
-                                m_zalnotorVersion = new Version((String)parentKey.GetValue("PRODUCT_VERSION"));
+                                m_zalnotorVersion = new Version(versionString);
                                 if ((m_zalnotorVersion.Major == 8) && (m_zalnotorVersion.Minor == 1) && (m_zalnotorVersion.Build == 0))
                                 {
                                     m_zalnotorVersion = new Version(8, 0);
@@ -379,12 +379,11 @@ namespace ForeignMigratorCore
 			{
 				if (m_dumpTempDir == null)
 				{
-					String pmmTempSystemFolder = Path.Combine(Path.GetPathRoot(Path.GetTempPath()), "PMMtemp");
-					String dumpDir = Path.Combine(pmmTempSystemFolder, "migrator backup/");
-					String configDir = null;
+					String pmmTempSystemFolder = Path.Combine(Path.GetPathRoot(Path.GetTempPath()), Msc.PMMTempFolder);
+					String dumpDir = Path.Combine(pmmTempSystemFolder, Msc.backupSubFolder);
 
 					// first look at AppDomain
-					configDir = AppDomain.CurrentDomain.GetData("DumpDirectory") as String;
+					String configDir = AppDomain.CurrentDomain.GetData("DumpDirectory") as String;
 					if (configDir == null)
 					{
 						configDir = ConfigurationManager.AppSettings["DumpDirectory"];

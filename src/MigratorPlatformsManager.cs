@@ -113,21 +113,21 @@ namespace ForeignMigratorCore
                             {
                                 continue;
                             }
-                            IMigratorPlatform  platformType = null;
+                            IMigratorPlatform platform = null;
                             try
                             {
-                                platformType = (IMigratorPlatform) Activator.CreateInstance(type);
+                                platform = (IMigratorPlatform) Activator.CreateInstance(type);
                             }
                             catch (MissingMethodException)
                             {
                                     continue;
                             }
-                            string key = PlatformIDFormatConverter.TryConvertToXMLFormat(platformType.PlatformID, false);
+                            string key = PlatformIDFormatConverter.TryConvertToXMLFormat(platform.PlatformID, false);
                             if (!m_platformMap.ContainsKey(key))
                             {
-                                Logger.Logger.Debug( string.Format( "Found platform Id:({0}) Type:({1}) Directory:({2})", key, platformType, dir ) );
+                                Logger.Logger.Debug( string.Format( "Found platform Id:({0}) Type:({1}) Directory:({2})", key, platform, dir ) );
 
-                                m_platformMap[key] = platformType;
+                                m_platformMap[key] = platform;
                                 m_platformsLocation[key] = dir;
                             }
                         }

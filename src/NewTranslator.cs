@@ -82,20 +82,20 @@ namespace ForeignMigratorCore
 			m_defaultLocaleFile = Path.Combine(defaultLangFolder, m_moduleName + m_Suffix);
 
 			if (!FileUtils.IsFileExists(m_localeFile))
-				m_localeFile = Path.Combine(defaultLangFolder, m_moduleName + m_Suffix);
+				m_localeFile = m_defaultLocaleFile;
 
 			readLanguageFiles(m_localeFile);
 		}
 
-		private void readLanguageFiles(string lanuageFile)
+		private void readLanguageFiles(string languageFile)
 		{
-			if (!File.Exists(lanuageFile))
+			if (!File.Exists(languageFile))
 				return;
 
 			XmlTextReader reader = null;
 			try
 			{
-				reader = new XmlTextReader(lanuageFile);
+				reader = new XmlTextReader(languageFile);
 				reader.XmlResolver = null;
 
 				string keyword = null;
@@ -140,7 +140,7 @@ namespace ForeignMigratorCore
 								}
 								catch (ArgumentException)
 								{
-									string txt = String.Format("An entry with the same key already exist. Keyword: \"{0}\". Phrase: \"{1}\". File: {2}", keyword, phrase, lanuageFile);
+									string txt = String.Format("An entry with the same key already exist. Keyword: \"{0}\". Phrase: \"{1}\". File: {2}", keyword, phrase, languageFile);
 									Logger.Logger.Warning(txt);
 								}
 							}
@@ -238,15 +238,15 @@ namespace ForeignMigratorCore
 			return message;
 		}
 
-		private string findInFile(string lanuageFile, string key)
+		private string findInFile(string languageFile, string key)
 		{
-			if (!File.Exists(lanuageFile))
+			if (!File.Exists(languageFile))
 				return null;
 
 			XmlTextReader reader = null;
 			try
 			{
-				reader = new XmlTextReader(lanuageFile);
+				reader = new XmlTextReader(languageFile);
 				reader.XmlResolver = null;
 
 				string keyword = null;

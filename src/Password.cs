@@ -81,17 +81,17 @@ namespace ForeignMigratorCore
                 string category = s_categories[i];
                 if (isCategoryMissed(password, category))
                 {
-                    string replacableCategory = getRepalcableCategory(password);
-                    replaceChar(password, replacableCategory, category, randomBytes[i]);
+                    string replaceableCategory = getReplaceableCategory(password);
+                    replaceChar(password, replaceableCategory, category, randomBytes[i]);
                 }
             }
         }
 
-        private static void replaceChar(StringBuilder password, string replacableCategory, string category, byte randomByte)
+        private static void replaceChar(StringBuilder password, string replaceableCategory, string category, byte randomByte)
         {
             for (int i = 0; i < password.Length; i++)
             {
-                if (replacableCategory.IndexOf(password[i]) != -1)
+                if (replaceableCategory.IndexOf(password[i]) != -1)
                 {
                     password[i] = getRandomChar(category, randomByte);
                     break;
@@ -99,9 +99,9 @@ namespace ForeignMigratorCore
             }
         }
 
-        private static string getRepalcableCategory(StringBuilder password)
+        private static string getReplaceableCategory(StringBuilder password)
         {
-            int[] counters = new int[4];
+            int[] counters = new int[s_categories.Length];
             string sPassword = password.ToString();
             for (int i = 0; i < sPassword.Length; i++)
             {
@@ -129,7 +129,7 @@ namespace ForeignMigratorCore
 
         private static char getRandomChar(string charset, byte b)
         {
-            double d = (double)(((double)b * (double)(charset.Length - 1)) / 256.0);
+            double d = (double)b * (charset.Length - 1) / 256.0;
             return charset[Convert.ToInt32(Math.Round(d))];
         }
 

@@ -26,7 +26,7 @@ namespace ForeignMigratorCore
 		[DllImport("kernel32")]
 		internal extern static uint GetLastError();
 		[DllImport("kernel32")]
-		internal extern unsafe static uint FormatMessageA(uint dwFlags, IntPtr lpSource, uint dwMessageId, uint dwLanguageId, System.Text.StringBuilder lpBuffer, uint nSize, string[] Arguments);
+		internal extern static uint FormatMessageA(uint dwFlags, IntPtr lpSource, uint dwMessageId, uint dwLanguageId, System.Text.StringBuilder lpBuffer, uint nSize, string[] Arguments);
 		
 		protected IPAddress ipAddress;
 		protected string user;
@@ -59,31 +59,23 @@ namespace ForeignMigratorCore
 		
 		protected string GetHostName()
 		{
-			string result = null;
-			
 			IPHostEntry hostEntry = Dns.GetHostByAddress(ipAddress);
 			if (hostEntry == null) {
-				System.Text.StringBuilder sbMsg = new System.Text.StringBuilder();
-				sbMsg.AppendFormat("The host specified by the IP address: {0} not exists", ipAddress.ToString());
-				throw new Exception(sbMsg.ToString());
+				throw new Exception(String.Format("The host specified by the IP address: {0} not exists", ipAddress));
 			}
-			result = hostEntry.HostName;
-			return result;
+			return hostEntry.HostName;
 		}
 		
 		protected string BuildRemotePath(string path)
 		{
-			string result;
-			string uncPath = @"\\" + this.ipAddress.ToString() + @"\";
-			result = uncPath + path.Replace(":", "$");
-			return result;
+			return @"\\" + this.ipAddress.ToString() + @"\" + path.Replace(":", "$");
 		}
 		
 		
-		protected unsafe void ThrowLastError(uint errorCode)
+		protected void ThrowLastError(uint errorCode)
 		{
 			string message = null;
-			string errorInfo = System.String.Format("errorCode = {0}", errorCode);
+			string errorInfo = String.Format("errorCode = {0}", errorCode);
 			System.Text.StringBuilder buffer = new System.Text.StringBuilder(512);
 			if (FormatMessageA(FORMAT_MESSAGE_FROM_SYSTEM | FORMAT_MESSAGE_IGNORE_INSERTS, IntPtr.Zero, errorCode, 0, buffer, (uint)buffer.Capacity, null) != 0)
 				message = buffer.ToString();
@@ -95,8 +87,7 @@ namespace ForeignMigratorCore
 
 		public void ConnectToNetworkResource()
 		{
-			NETRESOURCE nr;
-			nr = new NETRESOURCE();
+			NETRESOURCE nr = new NETRESOURCE();
 			nr.dwScope = RESOURCE_GLOBALNET;
 			nr.dwType = RESOURCETYPE_DISK;
 			nr.lpLocalName = null;

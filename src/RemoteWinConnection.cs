@@ -67,8 +67,7 @@ namespace ForeignMigratorCore
             if (string.IsNullOrEmpty(password))
                 throw new ArgumentException("password is null or empty string");
            
-            NETRESOURCE nr;
-            nr = new NETRESOURCE();
+            NETRESOURCE nr = new NETRESOURCE();
             nr.dwType = RESOURCETYPE_DISK;
             nr.lpLocalName = null;
             nr.lpRemoteName = getRemoteName(host, resourceName);

@@ -53,7 +53,7 @@ namespace ForeignMigratorCore.Logger
 				m_admin = new AdminCrossDomainLogWriter("AdminCrossDomain");
 				Logger.AddLogWriter(m_admin);
 			}
-			// set summainload event to clear log initialization
+			// set domain unload event to clear log initialization
 			AppDomain.CurrentDomain.DomainUnload += new EventHandler(OnDomainUnload);
 		}
 

@@ -151,7 +151,7 @@ namespace ForeignMigratorCore.Logger
 				LogData[] result = new LogData[count];
 				for (int i = 0; i < count; i++)
 				{
-					result[i] = dataRowTologData(rows[i]);
+					result[i] = dataRowToLogData(rows[i]);
 				}
 				return result;
 			}
@@ -159,13 +159,13 @@ namespace ForeignMigratorCore.Logger
 			return new LogData[0];
 		}
 
-		private static LogData dataRowTologData(DataRow dataRow)
+		private static LogData dataRowToLogData(DataRow dataRow)
 		{
 			return new LogData(
-				(LogLevel)dataRow["level"],
-				dataRow.IsNull("message") ? null : (string)dataRow["message"],
-				dataRow.IsNull("details") ? null : (string)dataRow["details"],
-				(DateTime)dataRow["timestamp"]
+				(LogLevel)dataRow[Columns.m_Level],
+				dataRow.IsNull(Columns.m_Message) ? null : (string)dataRow[Columns.m_Message],
+				dataRow.IsNull(Columns.m_Details) ? null : (string)dataRow[Columns.m_Details],
+				(DateTime)dataRow[Columns.m_Timestamp]
 				);
 		}
 		#endregion Convertion
@@ -189,9 +189,7 @@ namespace ForeignMigratorCore.Logger
 		private static DataTable CreateStorage()
 		{
 			DataTable storage = new DataTable();
-			DataColumn workingColumn = null;
-
-			workingColumn = storage.Columns.Add(Columns.m_Timestamp, typeof(DateTime));
+			DataColumn workingColumn = storage.Columns.Add(Columns.m_Timestamp, typeof(DateTime));
 			workingColumn.AllowDBNull = false;
 			workingColumn = storage.Columns.Add(Columns.m_Level, typeof(byte));
 			workingColumn.AllowDBNull = false;
