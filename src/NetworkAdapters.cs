@@ -71,7 +71,7 @@ namespace ForeignMigratorCore
 		}
 
 		/// <summary>
-		/// Enumerator outm collection
+		/// Enumerator of the collection
 		/// </summary>
 		/// <returns></returns>
 		public IEnumerator GetEnumerator() { return adapters.GetEnumerator(); }
@@ -257,15 +257,15 @@ namespace ForeignMigratorCore
 			return null;
 		}
 
-		static public System.Collections.DictionaryEntry[] Settings
+		static public DictionaryEntry[] Settings
 		{
 			get
 			{
-				ArrayList adss = new ArrayList();
+				ArrayList settings = new ArrayList();
 				NetworkAdapters netAdapters = new NetworkAdapters();
 				foreach (NetworkAdapter netAdapter in netAdapters)
-					adss.Add(new System.Collections.DictionaryEntry(netAdapter.Index.ToString(), netAdapter.PublicName));
-				return (System.Collections.DictionaryEntry[]) adss.ToArray(typeof(System.Collections.DictionaryEntry));
+					settings.Add(new DictionaryEntry(netAdapter.Index.ToString(), netAdapter.PublicName));
+				return (DictionaryEntry[]) settings.ToArray(typeof(DictionaryEntry));
 			}
 		}
 	}
